@@ -412,7 +412,7 @@ namespace Prime.ReaderEngine
         public void GetLastFeedsSettings()
         {
 
-            var allFeedsInDB = DBAdapter.GetAllFeedsList();
+            var allFeedsInDB = (IEnumerable<FeedsRow>)DBAdapter.GetAllFeedsList();
             foreach (Feed aFeed in RssFeedCollection.Values)
             {
 
@@ -457,7 +457,7 @@ namespace Prime.ReaderEngine
             DBAdapter.UpdateTotalFeedCount2();
             DBAdapter.UpdateTotalFollowingFeedCount();
 
-            var theLastFeedList = DBAdapter.GetSubsListWithCount();
+            var theLastFeedList = (IEnumerable<FeedsRow>)DBAdapter.GetSubsListWithCount();
 
             //get off if theres no internet
             if (!LibUtils.IsInternetConnected())

@@ -15,5 +15,9 @@ namespace Prime.ReaderEngine
         Pub_Instagram = 40,
         Pub_Pinterest = 60,
         Pub_Tumblr = 70,
+        /// <summary>
+        /// Not a publisher: the first follow-feed ID, from which SourceIDs are publisher items.
+        /// </summary>
+        Twitter = 5000,
     }
 }

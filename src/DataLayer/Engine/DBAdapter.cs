@@ -4,7 +4,6 @@ using System.Linq;
 
 using Prime.DataLayerPCL.Storage;
 using Prime.ReaderEngine;
-using Prime.Common;
 using Prime.DataLayer.RowModels;
 using SQLite;
 

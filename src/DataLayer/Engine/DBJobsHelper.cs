@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Prime.DataLayerPCL;
-using Prime.DataLayerPCL.Models;
 using Prime.DataLayerPCL.Storage;
 using Prime.ReaderEngine;
 

@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Prime.DataLayer.Engine;
+using Prime.DataLayer.RowModels;
+using Prime.ReaderEngine;
+using Xunit;
+
+namespace Prime.Tests
+{
+    public class FeedTests
+    {
+        [Fact]
+        public void RssAndAtomItemsAreReadAndStoredWithDerivedFields()
+        {
+            FeedList feeds = Reader.Start();
+            using (FeedServer server = new FeedServer())
+            {
+                server.Documents["rss"] = Documents.Rss("Cat portraits", "Harbour at dusk");
+                server.Documents["atom"] = Documents.Atom("Mountain light");
+                // The catalogue marks both RSS; the documents tell them apart.
+                Feed rss = Reader.Serve(feeds, "Digital Photography School", server.UriOf("rss"));
+                Feed atom = Reader.Serve(feeds, "Flickr Blog", server.UriOf("atom"));
+
+                Assert.True(rss.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+                Assert.True(atom.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+                Assert.Equal(2, rss.FeedItems.Count);
+                Assert.NotNull(rss.LastUpdatedTimeStamp);
+                DBAdapter.UpdateFeedsInDB(rss, DateTime.Now.AddDays(-30), 50, true);
+                DBAdapter.UpdateFeedsInDB(atom, DateTime.Now.AddDays(-30), 50, true);
+
+                int total, unread;
+                FeedItemsRowModel stored = DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), 500).First();
+                Assert.Equal("Cat portraits", stored.Title);
+                Assert.Equal("http://example.org/rss/0", stored.Link);
+                Assert.Equal("rss-0", stored.ID);
+                Assert.Equal("About Cat portraits & more", stored.PlainTextDescription);
+                Assert.Equal(server.UriOf("").ToString() + "/img/0.jpg", stored.ImageUrl);
+                Assert.InRange(stored.Published, DateTime.Now.AddHours(-1.1), DateTime.Now.AddHours(-0.9));
+                Assert.Equal(2, total);
+
+                FeedItemsRowModel atomItem = DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), 170).Single();
+                Assert.Equal("Mountain light", atomItem.Title);
+                Assert.Equal("http://example.org/atom/0", atomItem.Link);
+                Assert.Equal("Bob", atomItem.Author);
+                Assert.Equal("Mountain light text", atomItem.PlainTextDescription);
+                Assert.Equal("http://img.example.org/0.png", atomItem.ImageUrl);
+                Assert.InRange(atomItem.Published, DateTime.Now.AddHours(-1.1), DateTime.Now.AddHours(-0.9));
+            }
+        }
+
+        [Fact]
+        public void RefreshFeedKeepsCutOffAndLimitAndFailsOnBadAnswers()
+        {
+            FeedList feeds = Reader.Start();
+            using (FeedServer server = new FeedServer())
+            {
+                server.Documents["rss"] = Documents.Rss("one", "two", "three", "four");
+                server.Documents["broken"] = "<html>not a feed</html>";
+                Feed feed = Reader.Serve(feeds, "Strobist", server.UriOf("rss"));
+                Assert.True(feed.RefreshFeed(DateTime.Now.AddHours(-3.5), CancellationToken.None, 2));
+                Assert.Equal(new[] { "one", "two" }, feed.FeedItems.Select(Item => Item.Title));
+                Assert.True(feed.RefreshFeed(DateTime.Now.AddHours(-2.5), CancellationToken.None, 50));
+                Assert.Equal(2, feed.FeedItems.Count);
+
+                foreach (string path in new[] { "missing", "broken" })
+                {
+                    Feed failing = Reader.Serve(feeds, "Strobist", server.UriOf(path));
+                    Assert.False(failing.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+                    Assert.Null(failing.LastUpdatedTimeStamp);
+                }
+                CancellationTokenSource cancelled = new CancellationTokenSource();
+                cancelled.Cancel();
+                Assert.False(feed.RefreshFeed(DateTime.Now.AddDays(-30), cancelled.Token, 50));
+            }
+        }
+    }
+}

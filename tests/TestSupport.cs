@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Prime.DataLayer.Engine;
+using Prime.Interface;
+using Prime.ReaderEngine;
+using Xunit;
+
+// The database path and the write lock of ReaderDataContext are process-wide statics.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Prime.Tests
+{
+    /// <summary>
+    /// The caller's own settings store, as the calling app hands it in.
+    /// </summary>
+    public class MemorySettingsStore : ISettingsStore
+    {
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public bool ContainsKey(string Key) { return _values.ContainsKey(Key); }
+        public T GetKeyValueOrDefault<T>(string Key, T DefaultValue) { return ContainsKey(Key) ? (T)_values[Key] : DefaultValue; }
+        public T GetKeyValue<T>(string Key) { return (T)_values[Key]; }
+        public bool RemoveKey(string Key) { return _values.Remove(Key); }
+        public bool SetKeyValue<T>(string Key, T Value) { _values[Key] = Value; return true; }
+        public bool AddKeyValue<T>(string Key, T Value) { _values.Add(Key, Value); return true; }
+    }
+
+    public static class Reader
+    {
+        /// <summary>
+        /// Joins the library as the calling app does: settings store, FeedList, then a fresh
+        /// database through DBJobsHelper.
+        /// </summary>
+        public static FeedList Start()
+        {
+            AppSettings.IsolatedStore = new MemorySettingsStore();
+            FeedList feeds = new FeedList(new AppSettings());
+            DBJobsHelper helper = new DBJobsHelper(feeds);
+            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            helper.BackgroundProcessingComplete += (Sender, Successful, Error) => done.SetResult(Successful);
+            helper.StartDBCreateAsync(Path.Combine(Path.GetTempPath(), "prime-test-" + Guid.NewGuid() + ".db"), true);
+            Assert.True(done.Task.Wait(30000) && done.Task.Result);
+            return feeds;
+        }
+
+        /// <summary>
+        /// Runs RefreshFeeds and waits for BackgroundProcessingComplete.
+        /// </summary>
+        public static bool Refresh(FeedList Feeds, bool Purge = false, bool MarkAllViewed = false)
+        {
+            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            FeedList.BackgroundFeedProcessingEventHandler handler = (Sender, Successful, Error) => done.TrySetResult(Successful);
+            Feeds.BackgroundProcessingComplete += handler;
+            Feeds.RefreshFeeds(Purge, MarkAllViewed, true, false);
+            Assert.True(done.Task.Wait(30000));
+            Feeds.BackgroundProcessingComplete -= handler;
+            return done.Task.Result;
+        }
+
+        /// <summary>
+        /// Points a catalogue feed at this machine's feed server, keeping its name and ID.
+        /// </summary>
+        public static Feed Serve(FeedList Feeds, string FeedName, Uri Address)
+        {
+            Feed original = Feeds.GetFeedFromFeedName(FeedName);
+            Feed local = new Feed(FeedName, Address, original.ID, FeedFormat.RSS, original.FeedPublisherType, original.AuthorID, original.AuthorName);
+            Feeds.RssFeedCollection[FeedName] = local;
+            return local;
+        }
+    }
+
+    /// <summary>
+    /// Serves feed documents from 127.0.0.1 and counts the requests.
+    /// </summary>
+    public sealed class FeedServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly int _port;
+        public readonly Dictionary<string, string> Documents = new Dictionary<string, string>();
+        public int Requests;
+
+        public FeedServer()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _listener.Prefixes.Add("http://127.0.0.1:" + _port + "/");
+            _listener.Start();
+            Task.Run(Serve);
+        }
+
+        public Uri UriOf(string Path)
+        {
+            return new Uri("http://127.0.0.1:" + _port + "/" + Path);
+        }
+
+        private async Task Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = await _listener.GetContextAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Interlocked.Increment(ref Requests);
+                string document;
+                lock (Documents)
+                {
+                    Documents.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out document);
+                }
+                context.Response.StatusCode = document == null ? 404 : 200;
+                if (document != null)
+                {
+                    byte[] body = Encoding.UTF8.GetBytes(document);
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+
+    /// <summary>
+    /// Feed documents whose items are dated hours before now, inside the reader's cut-off.
+    /// </summary>
+    public static class Documents
+    {
+        public static string Rss(params string[] Titles)
+        {
+            StringBuilder items = new StringBuilder();
+            for (int index = 0; index < Titles.Length; index++)
+            {
+                items.AppendFormat("<item><title>{0}</title><link>http://example.org/rss/{1}</link><guid>rss-{1}</guid>" +
+                    "<pubDate>{2}</pubDate><author>ann@example.org</author>" +
+                    "<description>&lt;p&gt;About {0} &amp;amp; more&lt;/p&gt;&lt;img src=\"/img/{1}.jpg\" /&gt;</description></item>",
+                    Titles[index], index, DateTime.UtcNow.AddHours(-1 - index).ToString("R"));
+            }
+            return "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>T</title><link>http://example.org/</link><description>D</description>" + items + "</channel></rss>";
+        }
+
+        public static string Atom(params string[] Titles)
+        {
+            StringBuilder entries = new StringBuilder();
+            for (int index = 0; index < Titles.Length; index++)
+            {
+                entries.AppendFormat("<entry><title>{0}</title><id>atom-{1}</id><link rel=\"alternate\" href=\"http://example.org/atom/{1}\"/>" +
+                    "<updated>{2}</updated><author><name>Bob</name></author>" +
+                    "<content type=\"html\">&lt;div&gt;{0} text&lt;img src=\"http://img.example.org/{1}.png\"&gt;&lt;/div&gt;</content></entry>",
+                    Titles[index], index, DateTime.UtcNow.AddHours(-1 - index).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            }
+            return "<?xml version=\"1.0\"?><feed xmlns=\"http://www.w3.org/2005/Atom\"><title>T</title><id>urn:t</id><updated>" +
+                DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") + "</updated>" + entries + "</feed>";
+        }
+    }
+}
