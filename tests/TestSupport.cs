@@ -59,6 +59,7 @@ namespace Prime.Tests
             Feeds.BackgroundProcessingComplete += handler;
             Feeds.RefreshFeeds(Purge, MarkAllViewed, true, false);
             Assert.True(done.Task.Wait(30000));
+            Assert.True(SpinWait.SpinUntil(() => !Feeds.IsBusy, 5000));
             Feeds.BackgroundProcessingComplete -= handler;
             return done.Task.Result;
         }
@@ -84,6 +85,7 @@ namespace Prime.Tests
         private readonly int _port;
         public readonly Dictionary<string, string> Documents = new Dictionary<string, string>();
         public int Requests;
+        public int DelayMilliseconds;
 
         public FeedServer()
         {
@@ -115,6 +117,7 @@ namespace Prime.Tests
                     return;
                 }
                 Interlocked.Increment(ref Requests);
+                await Task.Delay(DelayMilliseconds);
                 string document;
                 lock (Documents)
                 {

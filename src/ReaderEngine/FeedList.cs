@@ -499,13 +499,13 @@ namespace Prime.ReaderEngine
                     {
                         //check here to throttle the feeds we are going to process to avoid multiple requests in a time window
                         //App invokes every 5 minutes and given we currently try to check every 30 minutes to ensure that network is availble, 35 works but 30 does not
-                        if (feedOfFeedList.LastUpdatedTimeStamp != null)
+                        if (_currentFeedBeingProcessed.LastUpdatedTimeStamp != null)
                         {
                             // LastUpdatedTimeStamp is compared as raw ticks against DateTime.Now,
                             // so the stored value must be local-time ticks. For example, a feed
                             // checked 20 minutes ago gives 12,000,000,000 ticks, which is below
                             // the 35-minute margin of 21,000,000,000, so it is skipped.
-                            long timeSinceLastCheck = (DateTime.Now.Ticks - feedOfFeedList.LastUpdatedTimeStamp.GetValueOrDefault());
+                            long timeSinceLastCheck = (DateTime.Now.Ticks - _currentFeedBeingProcessed.LastUpdatedTimeStamp.GetValueOrDefault());
 
                             // A feed checked exactly at the margin is also skipped, because the
                             // test is "less than or equal". A null timestamp, which
