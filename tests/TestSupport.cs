@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Prime.DataLayer.Engine;
+using Prime.DataLayer.RowModels;
 using Prime.Interface;
 using Prime.ReaderEngine;
 using Xunit;
@@ -73,6 +74,21 @@ namespace Prime.Tests
             Feed local = new Feed(FeedName, Address, original.ID, FeedFormat.RSS, original.FeedPublisherType, original.AuthorID, original.AuthorName);
             Feeds.RssFeedCollection[FeedName] = local;
             return local;
+        }
+
+        /// <summary>
+        /// Downloads a served document into a catalogue feed and stores its items, as the refresh
+        /// does; returns the stored items of that feed, newest first.
+        /// </summary>
+        public static List<FeedItemsRowModel> Store(FeedList Feeds, FeedServer Server, string FeedName, string Document)
+        {
+            string path = Guid.NewGuid().ToString("N");
+            Server.Documents[path] = Document;
+            Feed feed = Serve(Feeds, FeedName, Server.UriOf(path));
+            Assert.True(feed.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+            DBAdapter.UpdateFeedsInDB(feed, DateTime.Now.AddDays(-30), 50, true);
+            int total, unread;
+            return DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), feed.ID);
         }
     }
 

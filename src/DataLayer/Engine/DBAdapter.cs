@@ -693,12 +693,12 @@ namespace Prime.DataLayer.Engine
         /// <summary>
         /// Pages through items. Any negative FeedID is treated as the all-items row -1. Without a
         /// search term, counts come from stored row -1. With a term, they are computed live over
-        /// all cached items, subscribed or not. The context is not disposed here.
+        /// all cached items, subscribed or not.
         /// </summary>
         [Obsolete]
         public static List<FeedItemsRow> GetFeedsItems(int PageNumber, out int Total, out int NewItemsCount, DateTime CutOffDate, int FeedID, string SearchTerm = null, int PageSize = 10)
         {
-            var db = new ReaderDataContext();
+            using var db = new ReaderDataContext();
 
             if (FeedID < 0)
             {
@@ -744,8 +744,6 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
 
-                try
-                {
                     return ((from feedsItemTab in db.FeedItems
                              join feedsTab in db.Feeds on feedsItemTab.SourceID equals feedsTab.FeedID
                              where ((feedsItemTab.Previewed == false) &&
@@ -753,25 +751,17 @@ namespace Prime.DataLayer.Engine
                              ((feedsItemTab.Title.Contains(SearchTerm)) ||
                              (feedsItemTab.PlainTextDescription.Contains(SearchTerm))))
                              select feedsItemTab.FeedItemID).Count());
-                }
-                finally
-                {
-                    // The using block already disposes db, so this is a second Dispose on the same
-                    // context.
-                    db.Dispose();
-                }
             }
         }
 
         /// <summary>
         /// FeedID -1 returns every item of the subscribed feeds, FeedID 0 returns bookmarks, and
-        /// any other ID returns that feed's items published on or after CutOffDate. The context is
-        /// not disposed here.
+        /// any other ID returns that feed's items published on or after CutOffDate.
         /// </summary>
         [Obsolete]
         public static List<FeedItemsRowModel> GetAllFeedsItems2(out int Total, out int NewItemsCount, DateTime CutOffDate, int FeedID, string SearchTerm = null)
         {
-            var db = new ReaderDataContext();
+            using var db = new ReaderDataContext();
 
             if (FeedID == -1)
             {
@@ -932,7 +922,7 @@ namespace Prime.DataLayer.Engine
             int totalToUnBookMark = 0;
             using (var db = new ReaderDataContext())
             {
-                var bookmarkedItemsRows = from feedsItem in db.FeedItems where feedsItem.IsBookmarked == true select feedsItem;
+                var bookmarkedItemsRows = (from feedsItem in db.FeedItems where feedsItem.IsBookmarked == true select feedsItem).ToList();
                 totalToUnBookMark = bookmarkedItemsRows.Count();
                 if (totalToUnBookMark > 0)
                 {
@@ -942,7 +932,7 @@ namespace Prime.DataLayer.Engine
                 }
                 
 
-               var subItemsWithBookMark = db.Feeds.Where(feedsRow => feedsRow.BookmarkCount > 0);
+               var subItemsWithBookMark = db.Feeds.Where(feedsRow => feedsRow.BookmarkCount > 0).ToList();
 
                 if (subItemsWithBookMark.Count() > 0)
                 {
@@ -1017,8 +1007,8 @@ namespace Prime.DataLayer.Engine
         }
 
         /// <summary>
-        /// Deletes non-bookmarked follow items published before CutOffDate, then stores a recount
-        /// on each follow feed at 5000 and above.
+        /// Deletes non-bookmarked follow items published before CutOffDate, then stores the count of
+        /// the remaining items on each follow feed at 5000 and above.
         /// </summary>
         public static void PurgeOldFollowItems(DateTime CutOffDate)
         {
@@ -1036,7 +1026,7 @@ namespace Prime.DataLayer.Engine
 
                 foreach (var anitem in followFeedsRows)
                 {
-                   var ItemCount = db.FollowingFeedItems.Where(followFeedItemsTab => ((followFeedItemsTab.Published < CutOffDate) && (followFeedItemsTab.SourceID == anitem.FeedID))).Count();
+                   var ItemCount = db.FollowingFeedItems.Where(followFeedItemsTab => followFeedItemsTab.SourceID == anitem.FeedID).Count();
                     anitem.ItemCount = ItemCount;
                     db.Update(anitem);
                 }
