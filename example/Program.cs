@@ -10,7 +10,7 @@ using Prime.ReaderEngine;
 namespace Prime.Example
 {
     /// <summary>
-    /// The caller's own settings store; the library leaves it to the calling app.
+    /// The caller's own settings store; the library leaves it to the calling app. The tests use it too.
     /// </summary>
     public class MemorySettingsStore : ISettingsStore
     {

@@ -1,5 +1,6 @@
 using System;
 using Prime.DataLayer.RowModels;
+using Prime.Example;
 using Prime.DataLayerPCL.Storage;
 using Prime.ReaderEngine;
 using Xunit;

@@ -11,11 +11,6 @@ namespace Prime.Tests
 {
     public class FeedTableTests
     {
-        private static DateTime Month
-        {
-            get { return DateTime.Now.AddDays(-30); }
-        }
-
         private static FeedsRow Row(int FeedID)
         {
             return ((IEnumerable<FeedsRow>)DBAdapter.GetAllFeedsList(FeedID, FeedID)).Single();
@@ -39,7 +34,7 @@ namespace Prime.Tests
                 Assert.False(DBAdapter.GetIsSubscribed(120));
                 Assert.Equal(0, Row(120).ItemCount);
                 int total, unread;
-                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Month, 120));
+                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 120));
 
                 DBAdapter.SubscribeFeeds(new[] { 120, 170 });
                 DBAdapter.ChangeSubscribedStatuses(new[] { 10, 170 }, false);
@@ -113,13 +108,13 @@ namespace Prime.Tests
                 // unsubscribed feed.
                 DBAdapter.PurgeUnsubscribedAndOldItems(DateTime.Now.AddHours(-1.5));
                 int total, unread;
-                Assert.Equal(new[] { "one", "three" }, DBAdapter.GetAllFeedsItems3(out total, out unread, Month, 500).Select(Item => Item.Title));
+                Assert.Equal(new[] { "one", "three" }, DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 500).Select(Item => Item.Title));
                 Reader.Store(feeds, server, "Light Stalking", Documents.Rss("unsubscribed"));
-                DBAdapter.PurgeUnsubscribedAndOldItems(Month);
-                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Month, 120));
+                DBAdapter.PurgeUnsubscribedAndOldItems(Reader.Month);
+                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 120));
 
                 DBAdapter.DeleteAllItemsInCache();
-                Assert.Equal(new[] { "three" }, DBAdapter.GetAllFeedsItems3(out total, out unread, Month, 500).Select(Item => Item.Title));
+                Assert.Equal(new[] { "three" }, DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 500).Select(Item => Item.Title));
                 Assert.Equal(1, Row(500).ItemCount);
                 Assert.Equal(1, Row(-1).ItemCount);
                 Assert.Null(DBAdapter.GetLastUpdatedTimeStamp(feeds.GetFeedFromFeedID(500)));

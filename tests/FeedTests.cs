@@ -22,15 +22,15 @@ namespace Prime.Tests
                 Feed rss = Reader.Serve(feeds, "Digital Photography School", server.UriOf("rss"));
                 Feed atom = Reader.Serve(feeds, "Flickr Blog", server.UriOf("atom"));
 
-                Assert.True(rss.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
-                Assert.True(atom.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+                Assert.True(rss.RefreshFeed(Reader.Month, CancellationToken.None, 50));
+                Assert.True(atom.RefreshFeed(Reader.Month, CancellationToken.None, 50));
                 Assert.Equal(2, rss.FeedItems.Count);
                 Assert.NotNull(rss.LastUpdatedTimeStamp);
-                DBAdapter.UpdateFeedsInDB(rss, DateTime.Now.AddDays(-30), 50, true);
-                DBAdapter.UpdateFeedsInDB(atom, DateTime.Now.AddDays(-30), 50, true);
+                DBAdapter.UpdateFeedsInDB(rss, Reader.Month, 50, true);
+                DBAdapter.UpdateFeedsInDB(atom, Reader.Month, 50, true);
 
                 int total, unread;
-                FeedItemsRowModel stored = DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), 500).First();
+                FeedItemsRowModel stored = DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 500).First();
                 Assert.Equal("Cat portraits", stored.Title);
                 Assert.Equal("http://example.org/rss/0", stored.Link);
                 Assert.Equal("rss-0", stored.ID);
@@ -39,7 +39,7 @@ namespace Prime.Tests
                 Assert.InRange(stored.Published, DateTime.Now.AddHours(-1.1), DateTime.Now.AddHours(-0.9));
                 Assert.Equal(2, total);
 
-                FeedItemsRowModel atomItem = DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), 170).Single();
+                FeedItemsRowModel atomItem = DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 170).Single();
                 Assert.Equal("Mountain light", atomItem.Title);
                 Assert.Equal("http://example.org/atom/0", atomItem.Link);
                 Assert.Equal("Bob", atomItem.Author);
@@ -66,12 +66,12 @@ namespace Prime.Tests
                 foreach (string path in new[] { "missing", "broken" })
                 {
                     Feed failing = Reader.Serve(feeds, "Strobist", server.UriOf(path));
-                    Assert.False(failing.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
+                    Assert.False(failing.RefreshFeed(Reader.Month, CancellationToken.None, 50));
                     Assert.Null(failing.LastUpdatedTimeStamp);
                 }
                 CancellationTokenSource cancelled = new CancellationTokenSource();
                 cancelled.Cancel();
-                Assert.False(feed.RefreshFeed(DateTime.Now.AddDays(-30), cancelled.Token, 50));
+                Assert.False(feed.RefreshFeed(Reader.Month, cancelled.Token, 50));
             }
         }
     }

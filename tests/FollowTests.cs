@@ -11,11 +11,6 @@ namespace Prime.Tests
 {
     public class FollowTests
     {
-        private static DateTime Month
-        {
-            get { return DateTime.Now.AddDays(-30); }
-        }
-
         private static Feed UserFeed(string AuthorID)
         {
             PubInstagram instagram = (PubInstagram)PublisherFactory.GetPublisher(PublisherTypes.Pub_Instagram);
@@ -33,12 +28,12 @@ namespace Prime.Tests
             {
                 server.Documents["jane"] = Documents.Atom("one", "two", "three", "four");
                 Feed jane = new Feed("jane-Instagram", server.UriOf("jane"), FollowFeedList.TEMPFEEDID, FeedFormat.RSS, PublisherTypes.Pub_Instagram, "jane", "Jane") { FeedType = FeedTypes.FT_User };
-                Assert.True(jane.RefreshFeed(Month, default, 50));
+                Assert.True(jane.RefreshFeed(Reader.Month, default, 50));
 
-                Assert.Equal(5006, DBAdapter.StartFollowing(jane, Month, 50, false));
+                Assert.Equal(5006, DBAdapter.StartFollowing(jane, Reader.Month, 50, false));
                 Assert.Equal(5006, jane.ID);
                 Assert.True(DBAdapter.IsFollowing(jane));
-                Assert.Equal(-999, DBAdapter.StartFollowing(jane, Month, 50, false));
+                Assert.Equal(-999, DBAdapter.StartFollowing(jane, Reader.Month, 50, false));
                 Assert.Equal(5006, DBAdapter.GetFollowingFeedRow(PublisherTypes.Pub_Instagram, "jane").FeedID);
                 Assert.Null(DBAdapter.GetFollowingFeedRow(PublisherTypes.Pub_Pinterest, "jane"));
                 Assert.Contains((IEnumerable<FollowingFeedsRow>)DBAdapter.GetAllFollowFeedsList(), Row => Row.FeedID == 5006);
@@ -46,15 +41,15 @@ namespace Prime.Tests
                 Assert.Equal(4, DBAdapter.GetFollowFeedDetails(FollowFeedList.ALLFOLLOWINGFEEDID).ItemCount);
 
                 int total, unread;
-                List<FeedItemsRowModel> items = DBAdapter.GetAllFollowFeedsItems(out total, out unread, Month, 5006);
+                List<FeedItemsRowModel> items = DBAdapter.GetAllFollowFeedsItems(out total, out unread, Reader.Month, 5006);
                 Assert.Equal(new[] { "one", "two", "three", "four" }, items.Select(Item => Item.Title));
                 Assert.Equal("four", ((FollowingFeedItemsRow)DBAdapter.GetFollowItemDetails(items[3].FeedItemID)).Title);
                 Assert.True(DBAdapter.ChangeFollowBookMark(5006, items[3].FeedItemID, 300, true));
-                Assert.Equal("four", DBAdapter.GetAllFollowFeedsItems(out total, out unread, Month, FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).Single().Title);
+                Assert.Equal("four", DBAdapter.GetAllFollowFeedsItems(out total, out unread, Reader.Month, FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).Single().Title);
 
                 // Items three and four are older than the cut-off; four is bookmarked and stays.
                 DBAdapter.PurgeOldFollowItems(DateTime.Now.AddHours(-2.5));
-                Assert.Equal(new[] { "one", "two", "four" }, DBAdapter.GetAllFollowFeedsItems(out total, out unread, Month, 5006).Select(Item => Item.Title));
+                Assert.Equal(new[] { "one", "two", "four" }, DBAdapter.GetAllFollowFeedsItems(out total, out unread, Reader.Month, 5006).Select(Item => Item.Title));
                 Assert.Equal(3, DBAdapter.GetFollowFeedDetails(5006).ItemCount);
 
                 DBAdapter.MarkAllFollowedAsViewed();
@@ -64,7 +59,7 @@ namespace Prime.Tests
 
                 DBAdapter.StopFollowing(jane);
                 Assert.False(DBAdapter.IsFollowing(jane));
-                Assert.Empty(DBAdapter.GetAllFollowFeedsItems(out total, out unread, Month, FollowFeedList.ALLFOLLOWINGFEEDID));
+                Assert.Empty(DBAdapter.GetAllFollowFeedsItems(out total, out unread, Reader.Month, FollowFeedList.ALLFOLLOWINGFEEDID));
             }
         }
 
@@ -75,9 +70,9 @@ namespace Prime.Tests
             // The bookmark row and the six starter follows take seven places.
             for (int index = 7; index < AppSettings.MaxFollowings; index++)
             {
-                Assert.True(DBAdapter.StartFollowing(UserFeed("user" + index), Month, 50, false) >= 5006);
+                Assert.True(DBAdapter.StartFollowing(UserFeed("user" + index), Reader.Month, 50, false) >= 5006);
             }
-            Assert.Equal(-1, DBAdapter.StartFollowing(UserFeed("onemore"), Month, 50, false));
+            Assert.Equal(-1, DBAdapter.StartFollowing(UserFeed("onemore"), Reader.Month, 50, false));
 
             Feed bookmarks = UserFeed("bookmarks");
             bookmarks.ID = FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID;

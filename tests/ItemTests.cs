@@ -12,11 +12,6 @@ namespace Prime.Tests
 {
     public class ItemTests
     {
-        private static DateTime Month
-        {
-            get { return DateTime.Now.AddDays(-30); }
-        }
-
         private static bool OtherThreadGetsTheDatabase()
         {
             return Task.Run(() => DBAdapter.GetIsSubscribed(500)).Wait(3000);
@@ -32,7 +27,7 @@ namespace Prime.Tests
                 Reader.Store(feeds, server, "Light Stalking", Documents.Rss("Unsubscribed feed item"));
                 int total, unread;
 
-                List<FeedItemsRowModel> all = DBAdapter.GetAllFeedsItems3(out total, out unread, Month, FeedList.ALLNEWSFEEDID);
+                List<FeedItemsRowModel> all = DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, FeedList.ALLNEWSFEEDID);
                 Assert.Equal(new[] { "Cat on a wall", "Dog in the park" }, all.Select(Item => Item.Title));
                 Assert.Equal(new[] { 0, 1 }, all.Select(Item => Item.RowID));
                 Assert.Equal(2, total);
@@ -56,12 +51,12 @@ namespace Prime.Tests
                 Reader.Store(feeds, server, "Digital Photography School", Documents.Rss("A cat on a wall", "Dog in the park", "cats and dogs"));
                 int total, unread;
 #pragma warning disable CS0612
-                Assert.Equal(new[] { "Dog in the park" }, DBAdapter.GetFeedsItems(1, out total, out unread, Month, -1, null, 1).Select(Item => Item.Title));
+                Assert.Equal(new[] { "Dog in the park" }, DBAdapter.GetFeedsItems(1, out total, out unread, Reader.Month, -1, null, 1).Select(Item => Item.Title));
                 Assert.True(OtherThreadGetsTheDatabase());
-                Assert.Equal(2, DBAdapter.GetAllFeedsItems2(out total, out unread, Month, -1, "cat").Count);
+                Assert.Equal(2, DBAdapter.GetAllFeedsItems2(out total, out unread, Reader.Month, -1, "cat").Count);
                 Assert.Equal(2, total);
                 Assert.True(OtherThreadGetsTheDatabase());
-                Assert.Equal(3, DBAdapter.GetAllFeedsItems2(out total, out unread, Month, 500).Count);
+                Assert.Equal(3, DBAdapter.GetAllFeedsItems2(out total, out unread, Reader.Month, 500).Count);
 #pragma warning restore CS0612
                 Assert.True(OtherThreadGetsTheDatabase());
             }
@@ -77,17 +72,17 @@ namespace Prime.Tests
                 Reader.Store(feeds, server, "Light Stalking", Documents.Rss("Unsubscribed cat"));
                 Feed follow = new Feed("jane-Instagram", server.UriOf("jane"), 9999, FeedFormat.RSS, PublisherTypes.Pub_Instagram, "jane", "Jane");
                 server.Documents["jane"] = Documents.Atom("Followed cat");
-                Assert.True(follow.RefreshFeed(Month, default, 50));
-                DBAdapter.StartFollowing(follow, Month, 50, false);
+                Assert.True(follow.RefreshFeed(Reader.Month, default, 50));
+                DBAdapter.StartFollowing(follow, Reader.Month, 50, false);
                 int total, unread;
 
                 Assert.Equal(2, DBAdapter.GetSearchCountBG("cat"));
                 Assert.Equal(0, DBAdapter.GetSearchCountBG("zebra"));
                 Assert.True(OtherThreadGetsTheDatabase());
                 Assert.Equal(new[] { "A cat on a wall", "cats and dogs", "Followed cat" },
-                    DBAdapter.GetAllFeedsItems3(out total, out unread, Month, FeedList.ALLNEWSFEEDID, "cat").Select(Item => Item.Title).OrderBy(Title => Title));
+                    DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, FeedList.ALLNEWSFEEDID, "cat").Select(Item => Item.Title).OrderBy(Title => Title));
                 Assert.Equal(3, unread);
-                Assert.Equal("Followed cat", DBAdapter.GetAllFollowFeedsItems(out total, out unread, Month, FollowFeedList.ALLFOLLOWINGFEEDID, "cat").Single().Title);
+                Assert.Equal("Followed cat", DBAdapter.GetAllFollowFeedsItems(out total, out unread, Reader.Month, FollowFeedList.ALLFOLLOWINGFEEDID, "cat").Single().Title);
 
                 DBAdapter.MarkAllAsViewed();
                 Assert.Equal(0, DBAdapter.GetSearchCountBG("cat"));
@@ -105,13 +100,13 @@ namespace Prime.Tests
                 Assert.True(DBAdapter.ChangeBookMark(500, stored[1].FeedItemID, 2, true));
                 Assert.False(DBAdapter.ChangeBookMark(500, stored[2].FeedItemID, 2, true));
                 int total, unread;
-                Assert.Equal(2, DBAdapter.GetAllFeedsItems3(out total, out unread, Month, FeedList.BOOKMARKEDFEEDID).Count);
+                Assert.Equal(2, DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, FeedList.BOOKMARKEDFEEDID).Count);
                 Assert.True(DBAdapter.ChangeBookMark(500, stored[1].FeedItemID, 2, false));
                 Assert.True(DBAdapter.ChangeBookMark(500, stored[2].FeedItemID, 2, true));
 
                 Assert.Equal(2, DBAdapter.UnBookMarkAll());
 
-                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Month, FeedList.BOOKMARKEDFEEDID));
+                Assert.Empty(DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, FeedList.BOOKMARKEDFEEDID));
                 Assert.All((IEnumerable<FeedsRow>)DBAdapter.GetAllFeedsList(), Row => Assert.Equal(0, Row.BookmarkCount));
                 Assert.Equal(0, ((IEnumerable<FeedsRow>)DBAdapter.GetAllFeedsList(0, 0)).Single().ItemCount);
             }

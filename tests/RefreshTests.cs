@@ -18,12 +18,21 @@ namespace Prime.Tests
             Assert.True(Condition());
         }
 
-        [Fact]
-        public void RefreshFetchesSubscribedFeedsWithProgressAndCompletion()
+        /// <summary>
+        /// A new database whose only subscribed feed is Digital Photography School.
+        /// </summary>
+        private static FeedList StartWithOneFeed()
         {
             FeedList feeds = Reader.Start();
             DBAdapter.UnSubscribeAll();
             DBAdapter.SubscribeFeed(500);
+            return feeds;
+        }
+
+        [Fact]
+        public void RefreshFetchesSubscribedFeedsWithProgressAndCompletion()
+        {
+            FeedList feeds = StartWithOneFeed();
             using (FeedServer server = new FeedServer())
             {
                 server.Documents["dps"] = Documents.Rss("Cat on a wall", "Dog in the park");
@@ -40,7 +49,7 @@ namespace Prime.Tests
                 Assert.Equal(2, feeds.NewItems);
                 int total, unread;
                 Assert.Equal(new[] { "Cat on a wall", "Dog in the park" },
-                    DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), FeedList.ALLNEWSFEEDID).Select(Item => Item.Title));
+                    DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, FeedList.ALLNEWSFEEDID).Select(Item => Item.Title));
                 Assert.Equal(2, unread);
             }
         }
@@ -48,9 +57,7 @@ namespace Prime.Tests
         [Fact]
         public void RecentlyFetchedFeedsAreSkippedUntilTheRefreshTimeIsReset()
         {
-            FeedList feeds = Reader.Start();
-            DBAdapter.UnSubscribeAll();
-            DBAdapter.SubscribeFeed(500);
+            FeedList feeds = StartWithOneFeed();
             using (FeedServer server = new FeedServer())
             {
                 server.Documents["dps"] = Documents.Rss("Cat on a wall");
@@ -76,9 +83,7 @@ namespace Prime.Tests
         [Fact]
         public void PurgeAndMarkAllOptionsRunBeforeTheFetch()
         {
-            FeedList feeds = Reader.Start();
-            DBAdapter.UnSubscribeAll();
-            DBAdapter.SubscribeFeed(500);
+            FeedList feeds = StartWithOneFeed();
             using (ReaderDataContext db = new ReaderDataContext())
             {
                 db.Insert(new FeedItemsRow { SourceID = 500, SourceFeedName = "Digital Photography School", Title = "old", Link = "http://example.org/old", Published = DateTime.Now.AddDays(-60) });
@@ -100,9 +105,7 @@ namespace Prime.Tests
         [Fact]
         public void CancelBackgroundStopsTheRunningFetch()
         {
-            FeedList feeds = Reader.Start();
-            DBAdapter.UnSubscribeAll();
-            DBAdapter.SubscribeFeed(500);
+            FeedList feeds = StartWithOneFeed();
             using (FeedServer server = new FeedServer())
             {
                 server.DelayMilliseconds = 10000;

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Prime.DataLayer.Engine;
 using Prime.DataLayer.RowModels;
-using Prime.Interface;
+using Prime.Example;
 using Prime.ReaderEngine;
 using Xunit;
 
@@ -17,23 +17,13 @@ using Xunit;
 
 namespace Prime.Tests
 {
-    /// <summary>
-    /// The caller's own settings store, as the calling app hands it in.
-    /// </summary>
-    public class MemorySettingsStore : ISettingsStore
-    {
-        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
-        public bool ContainsKey(string Key) { return _values.ContainsKey(Key); }
-        public T GetKeyValueOrDefault<T>(string Key, T DefaultValue) { return ContainsKey(Key) ? (T)_values[Key] : DefaultValue; }
-        public T GetKeyValue<T>(string Key) { return (T)_values[Key]; }
-        public bool RemoveKey(string Key) { return _values.Remove(Key); }
-        public bool SetKeyValue<T>(string Key, T Value) { _values[Key] = Value; return true; }
-        public bool AddKeyValue<T>(string Key, T Value) { _values.Add(Key, Value); return true; }
-    }
-
     public static class Reader
     {
+        public static DateTime Month
+        {
+            get { return DateTime.Now.AddDays(-30); }
+        }
+
         /// <summary>
         /// Joins the library as the calling app does: settings store, FeedList, then a fresh
         /// database through DBJobsHelper.
@@ -85,10 +75,10 @@ namespace Prime.Tests
             string path = Guid.NewGuid().ToString("N");
             Server.Documents[path] = Document;
             Feed feed = Serve(Feeds, FeedName, Server.UriOf(path));
-            Assert.True(feed.RefreshFeed(DateTime.Now.AddDays(-30), CancellationToken.None, 50));
-            DBAdapter.UpdateFeedsInDB(feed, DateTime.Now.AddDays(-30), 50, true);
+            Assert.True(feed.RefreshFeed(Month, CancellationToken.None, 50));
+            DBAdapter.UpdateFeedsInDB(feed, Month, 50, true);
             int total, unread;
-            return DBAdapter.GetAllFeedsItems3(out total, out unread, DateTime.Now.AddDays(-30), feed.ID);
+            return DBAdapter.GetAllFeedsItems3(out total, out unread, Month, feed.ID);
         }
     }
 
