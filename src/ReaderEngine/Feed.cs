@@ -77,46 +77,46 @@ namespace Prime.ReaderEngine
         /// </summary>
         public bool RefreshFeed(DateTime CutOff, CancellationToken Token, short MaxItems)
         {
-            SyndicationFeed syndicationFeed;
+            List<FeedItem> items = new List<FeedItem>();
             try
             {
                 byte[] document = _httpClient.GetByteArrayAsync(_feedUri, Token).GetAwaiter().GetResult();
-                using (XmlReader reader = XmlReader.Create(new MemoryStream(document), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
+                SyndicationFeed syndicationFeed;
+                using (XmlReader reader = XmlReader.Create(new MemoryStream(document)))
                 {
                     syndicationFeed = SyndicationFeed.Load(reader);
+                }
+
+                foreach (SyndicationItem entry in syndicationFeed.Items)
+                {
+                    // Atom entries often carry only their last-updated date.
+                    DateTimeOffset date = entry.PublishDate != DateTimeOffset.MinValue ? entry.PublishDate : entry.LastUpdatedTime;
+                    if (date.LocalDateTime < CutOff)
+                    {
+                        continue;
+                    }
+                    if (items.Count >= MaxItems)
+                    {
+                        break;
+                    }
+
+                    TextSyndicationContent content = entry.Content as TextSyndicationContent;
+                    SyndicationPerson author = entry.Authors.FirstOrDefault();
+                    SyndicationLink link = entry.Links.FirstOrDefault(aLink => aLink.RelationshipType == null || aLink.RelationshipType == "alternate");
+                    items.Add(new FeedItem(this)
+                    {
+                        Title = entry.Title == null ? null : entry.Title.Text,
+                        Link = link == null ? null : link.GetAbsoluteUri().ToString(),
+                        Description = content != null ? content.Text : (entry.Summary == null ? null : entry.Summary.Text),
+                        Author = author == null ? null : (author.Name ?? author.Email),
+                        Published = date.LocalDateTime,
+                        ID = entry.Id
+                    });
                 }
             }
             catch (Exception)
             {
                 return false;
-            }
-
-            List<FeedItem> items = new List<FeedItem>();
-            foreach (SyndicationItem entry in syndicationFeed.Items)
-            {
-                // Atom entries often carry only their last-updated date.
-                DateTimeOffset date = entry.PublishDate != DateTimeOffset.MinValue ? entry.PublishDate : entry.LastUpdatedTime;
-                if (date.LocalDateTime < CutOff)
-                {
-                    continue;
-                }
-                if (items.Count >= MaxItems)
-                {
-                    break;
-                }
-
-                TextSyndicationContent content = entry.Content as TextSyndicationContent;
-                SyndicationPerson author = entry.Authors.FirstOrDefault();
-                SyndicationLink link = entry.Links.FirstOrDefault(aLink => aLink.RelationshipType == null || aLink.RelationshipType == "alternate");
-                items.Add(new FeedItem(this)
-                {
-                    Title = entry.Title == null ? null : entry.Title.Text,
-                    Link = link == null ? null : link.GetAbsoluteUri().ToString(),
-                    Description = content != null ? content.Text : (entry.Summary == null ? null : entry.Summary.Text),
-                    Author = author == null ? null : (author.Name ?? author.Email),
-                    Published = date.LocalDateTime,
-                    ID = entry.Id
-                });
             }
 
             FeedItems = items;
