@@ -63,9 +63,10 @@ namespace Prime.Tests
                 Assert.True(feed.RefreshFeed(DateTime.Now.AddHours(-2.5), CancellationToken.None, 50));
                 Assert.Equal(2, feed.FeedItems.Count);
 
-                foreach (string path in new[] { "missing", "broken" })
+                // Nothing listens on port 1.
+                foreach (Uri address in new[] { server.UriOf("missing"), server.UriOf("broken"), new Uri("http://127.0.0.1:1/feed") })
                 {
-                    Feed failing = Reader.Serve(feeds, "Strobist", server.UriOf(path));
+                    Feed failing = Reader.Serve(feeds, "Strobist", address);
                     Assert.False(failing.RefreshFeed(Reader.Month, CancellationToken.None, 50));
                     Assert.Null(failing.LastUpdatedTimeStamp);
                 }
