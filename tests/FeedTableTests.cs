@@ -117,6 +117,7 @@ namespace Prime.Tests
                 Assert.Equal(new[] { "three" }, DBAdapter.GetAllFeedsItems3(out total, out unread, Reader.Month, 500).Select(Item => Item.Title));
                 Assert.Equal(1, Row(500).ItemCount);
                 Assert.Equal(1, Row(-1).ItemCount);
+                Assert.Equal(1, Row(0).ItemCount);
                 Assert.Null(DBAdapter.GetLastUpdatedTimeStamp(feeds.GetFeedFromFeedID(500)));
             }
         }

@@ -238,8 +238,8 @@ namespace Prime.DataLayer.Engine
                 db.BeginTransaction();
                 db.DeleteItems(FeedItemTab);
                 db.DeleteItems(FollowingFeedItemTab);
-                // FeedID > -1 includes the bookmark row 0 as well as the real feeds.
-                var FeedsTab = from feedTab in db.Feeds where feedTab.FeedID > -1 select feedTab;
+                // Row 0 keeps its bookmark total, since the bookmarked items stay.
+                var FeedsTab = from feedTab in db.Feeds where feedTab.FeedID > 0 select feedTab;
                 int CountTotal = 0;
                 foreach (var FeedRow in FeedsTab)
                 {
