@@ -289,8 +289,7 @@ namespace Prime.ReaderEngine
                         Task.Delay(10).Wait(); //await cancelation
                     }
                 }
-                // The source is dropped without Dispose. If the continuation has already run, both
-                // fields are already null.
+                // The continuation has already disposed the source, and both fields are null.
                 _cancellationTokenSource = null;
                 _bgWorker = null;
             }
@@ -329,9 +328,7 @@ namespace Prime.ReaderEngine
                         Task.Delay(100).Wait(); //await cancelation
                     }
                 }
-                // _cancellationTokenSource is not disposed here. It is overwritten below, and the
-                // old task's continuation later disposes and nulls whatever source is current at
-                // that moment.
+                // The old task's continuation has already disposed and nulled its source.
                 _bgWorker = null; //we do not clean things up here so that we can report out the progress since this is an async call and the calling app
                 //will not know to call finished if we just return. Due to this delay some timer routines can trigger before the call has finished.
             }
@@ -348,8 +345,8 @@ namespace Prime.ReaderEngine
 
             // The token passed to Task.Run only stops the work if it is cancelled before the
             // delegate starts. After that, cancellation depends on the checks inside
-            // _bgWorker_DoWork2. Because that method returns normally after a cancel, the task
-            // ends RanToCompletion and the completion handler reports success.
+            // _bgWorker_DoWork2, which throw on a cancel, so the task ends Canceled and the
+            // completion handler reports failure.
             this._bgWorker = Task.Run(() => _bgWorker_DoWork2(progFunction, preProgFunction), _cancelToken)
                                 .ContinueWith(retVals =>_bgWorker_RunWorkerCompleted(retVals));
 
@@ -397,12 +394,11 @@ namespace Prime.ReaderEngine
                     BackgroundProcessingComplete.Invoke(this, true, null);
                 }
             }
-            this._bgWorker = null;
-            // The source is disposed here on the continuation thread. CancelBackground and
-            // RefreshFeeds may have already set it to null or replaced it, so this handler and
-            // those methods must not run at the same time.
+            // The source is disposed before the worker field is cleared, because CancelBackground
+            // and RefreshFeeds stop waiting as soon as it is null.
             this._cancellationTokenSource.Dispose();
             this._cancellationTokenSource = null;
+            this._bgWorker = null;
         }
 
         /// <summary>
@@ -534,7 +530,7 @@ namespace Prime.ReaderEngine
                             if (_cancelToken.IsCancellationRequested)
                             {
                                 PostProgressFunction.Report(new UpdateTaskAsyncExProgress() { ProgressPercentage = 0, Feed = _currentFeedBeingProcessed, Cancel = true });
-                                return;
+                                _cancelToken.ThrowIfCancellationRequested();
                             }
 
                             if (!downloadResult)
@@ -581,7 +577,7 @@ namespace Prime.ReaderEngine
                     {
                         // Feed is null on this path, so handlers must tolerate a null feed.
                         PostProgressFunction.Report(new UpdateTaskAsyncExProgress() { ProgressPercentage = itemCount, Feed = null, Cancel = true });
-                        return;
+                        _cancelToken.ThrowIfCancellationRequested();
                     }
                 }
             }
