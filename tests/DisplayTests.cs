@@ -62,7 +62,7 @@ namespace Prime.Tests
             Assert.Equal("Digital Photography Schoo", pictured.TitleText);
             Assert.Equal("http://img.example.org/1.jpg", pictured.ImageWithPlaceholder);
             Assert.True(pictured.IsVisibleInGrid);
-            Assert.Null(pictured.ItemLevelHighResImage);
+            Assert.Equal("http://img.example.org/1.jpg", pictured.ItemLevelHighResImage);
             Assert.Equal("http://img.example.org/1.jpg", pictured.FinalUpscaledImage);
 
             FeedItemsRowModel followed = new FeedItemsRowModel(new FeedItemsRow { SourceID = 5003, SourceFeedName = "x", Author = "jane", PublisherType = (int)PublisherTypes.Pub_Instagram });

@@ -54,9 +54,7 @@ namespace Prime.DataLayer.Engine
                 // rethrow inside the continuation.
                 if (EncounteredError.IsFaulted)
                 {
-                    // The original exception is not passed on; subscribers only get this generic
-                    // message.
-                    BackgroundProcessingComplete(this, false, new Exception("Error while creating database"));
+                    BackgroundProcessingComplete(this, false, EncounteredError.Exception.InnerException);
                 }
                 else if (EncounteredError.Result == false)
                 {

@@ -136,9 +136,7 @@ namespace Prime.DataLayer.RowModels
                 }
                 else
                 {
-                    // Without padding, SourceFeedName must have at least two characters, or
-                    // Substring throws.
-                    _iconText = (this.SourceFeedName).Substring(0, 2).ToUpper();
+                    _iconText = (this.SourceFeedName + "  ").Substring(0, 2).ToUpper();
                 }
 
                 return _iconText;
@@ -224,9 +222,8 @@ namespace Prime.DataLayer.RowModels
                     return _itemLevelHighResImage;
                 }
 
-                // When no high-res URL exists, the first call returns null. Later calls return the
-                // cached ImageUrl, unless ImageUrl is null. Either way, FinalUpscaledImage is
-                // overwritten.
+                // When no high-res URL exists, ImageUrl is returned. Either way, FinalUpscaledImage
+                // is overwritten.
                 string imageurl = Publisher.GetItemLevelHighResImageUrl(this.ImageUrl);
                 //if Null, use default tag
 
@@ -234,7 +231,7 @@ namespace Prime.DataLayer.RowModels
                 {
                     _itemLevelHighResImage = this.ImageUrl;
                     _finalUpscaledImage = _itemLevelHighResImage;
-                    return null;
+                    return _itemLevelHighResImage;
                 }
                 else
                 {
