@@ -86,7 +86,7 @@ RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhit
             if (idxOfImgTag >= 0)
             {
                 // Author extraction runs only for parent feeds whose ID is below 5000.
-                if (ParentFeed.ID < 5000)
+                if (ParentFeed.ID < FollowFeedList.SEEDFOLLOWINGFEEDID)
                 {
                     AuthorID = _parentFeed.Publisher.ExtractAuthorID(_description, null);
                 }

@@ -64,7 +64,7 @@ namespace Prime.DataLayer.Engine
                     var aRow = new FeedsRow { FeedID = aFeed.ID, FeedName = aFeed.FeedName, IsSubscribed = false, ItemCount = 0, NewItemCount = 0, LastUpdatedTimeStamp = null };
                     db.Insert(aRow);
                 }
-                var configRow = new ConfigRow { SettingID = LISTVERSIONSETTING, Value = "3.2" };
+                var configRow = new ConfigRow { SettingID = LISTVERSIONSETTING, Value = FeedList.THISLISTVERSION };
                 db.Insert(configRow);
                 
             }
@@ -82,7 +82,7 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
                 db.BeginTransaction();
-                if (db.Config.Where(theConfig => theConfig.SettingID == LISTVERSIONSETTING).Select(theConfig => theConfig.Value).First() != "3.2")
+                if (db.Config.Where(theConfig => theConfig.SettingID == LISTVERSIONSETTING).Select(theConfig => theConfig.Value).First() != FeedList.THISLISTVERSION)
                 {
                     // Kept as a query, so each lookup in the loop below runs against the table as
                     // it stands inside the open transaction.
@@ -148,7 +148,7 @@ namespace Prime.DataLayer.Engine
                     // above fails before Commit the reconcile runs again on the next call.
                     var configRow = db.Config.Where(theConfig => theConfig.SettingID == LISTVERSIONSETTING).First();
 
-                    configRow.Value = "3.2";
+                    configRow.Value = FeedList.THISLISTVERSION;
                     db.Update(configRow);
                    
                 }
@@ -172,7 +172,7 @@ namespace Prime.DataLayer.Engine
                 var total = db.DB.Query<FeedItemsRow>("select FI.Previewed from FeedItemsRow FI inner join FeedsRow F on FI.SourceID == F.FeedID WHERE F.IsSubscribed == 1 AND F.FeedID > ?",0);
                 short totalFeedItems = (short)total.Count;
                 short totalUnreadFeedItems = (short)total.Where(aMember => aMember.Previewed == false).Count();
-                var userFeed = db.Feeds.Where(feedTab => feedTab.FeedID == -1).Single();
+                var userFeed = db.Feeds.Where(feedTab => feedTab.FeedID == FeedList.ALLNEWSFEEDID).Single();
                 userFeed.LastUpdatedTimeStamp = null;
                 userFeed.ItemCount = totalFeedItems;
                 userFeed.NewItemCount = totalUnreadFeedItems;
@@ -252,7 +252,7 @@ namespace Prime.DataLayer.Engine
                 }
 
 
-                var allItemsRow = from feedTab in db.Feeds where feedTab.FeedID == -1 select feedTab;
+                var allItemsRow = from feedTab in db.Feeds where feedTab.FeedID == FeedList.ALLNEWSFEEDID select feedTab;
                 foreach (var allitemsRow in allItemsRow)
                 {
                     allitemsRow.LastUpdatedTimeStamp = null;
@@ -264,7 +264,7 @@ namespace Prime.DataLayer.Engine
 
                 // The following-feed tables use DateTime.MinValue ticks for "never" where the
                 // feeds table uses null.
-                var FollowFeedsTab = from feedTab in db.FollowingFeeds where feedTab.FeedID >= 5000 select feedTab;
+                var FollowFeedsTab = from feedTab in db.FollowingFeeds where feedTab.FeedID >= FollowFeedList.SEEDFOLLOWINGFEEDID select feedTab;
 
                 CountTotal = 0;
 
@@ -280,7 +280,7 @@ namespace Prime.DataLayer.Engine
 
                 // CountTotal now holds the bookmark sum over the follow feeds at 5000 and above
                 // only.
-                var allFollowItemsRow = from feedTab in db.FollowingFeeds where feedTab.FeedID == 4998 select feedTab;
+                var allFollowItemsRow = from feedTab in db.FollowingFeeds where feedTab.FeedID == FollowFeedList.ALLFOLLOWINGFEEDID select feedTab;
                 foreach (var allitemsRow in allFollowItemsRow)
                 {
                     allitemsRow.LastUpdatedTimeStamp = DateTime.MinValue.Ticks;
@@ -705,8 +705,8 @@ namespace Prime.DataLayer.Engine
 
                 if (SearchTerm == null)
                 {
-                    Total = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.ItemCount).First();
-                    NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.NewItemCount).First();
+                    Total = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.ItemCount).First();
+                    NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.NewItemCount).First();
 
                     // Skip of PageNumber * PageSize with the default size: page 2 starts at item
                     // 20.
@@ -763,13 +763,13 @@ namespace Prime.DataLayer.Engine
         {
             using var db = new ReaderDataContext();
 
-            if (FeedID == -1)
+            if (FeedID == FeedList.ALLNEWSFEEDID)
             {
 
                 if (SearchTerm == null)
                 {
-                    Total = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.ItemCount).First();
-                    NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.NewItemCount).First();
+                    Total = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.ItemCount).First();
+                    NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.NewItemCount).First();
 
                     int rowIDCounter = 0;
 
@@ -812,7 +812,7 @@ namespace Prime.DataLayer.Engine
             }
 
 
-            if (FeedID == 0)
+            if (FeedID == FeedList.BOOKMARKEDFEEDID)
             {
                 Total = 0;
                 NewItemsCount = 0;
@@ -888,7 +888,7 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
 
-                var groundZeroFeed = db.Feeds.Where(feedIsTab => feedIsTab.FeedID == 0).First();
+                var groundZeroFeed = db.Feeds.Where(feedIsTab => feedIsTab.FeedID == FeedList.BOOKMARKEDFEEDID).First();
                 if ((isBookmarked == true) && (groundZeroFeed.ItemCount >= MaxBookmarkedItems)) { return false;  }
 
                 db.BeginTransaction();
@@ -941,7 +941,7 @@ namespace Prime.DataLayer.Engine
                     db.UpdateAll(subItemsWithBookMark);
                 }
 
-                var bookmarkFeedRow = db.Feeds.Where(feedsRow => feedsRow.FeedID == 0).First();
+                var bookmarkFeedRow = db.Feeds.Where(feedsRow => feedsRow.FeedID == FeedList.BOOKMARKEDFEEDID).First();
                 bookmarkFeedRow.ItemCount = 0;
                 db.Update(bookmarkFeedRow);
                 db.Commit();
@@ -982,7 +982,7 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
                 db.BeginTransaction();
-                if (FeedToUnsubscribe.ID == 4999) {
+                if (FeedToUnsubscribe.ID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID) {
                     var bookMarkedFollow = db.FollowingFeeds.Where(feedsTab => feedsTab.FeedID == FeedToUnsubscribe.ID);
                     if(bookMarkedFollow.Count() > 0)
                     {
@@ -1022,7 +1022,7 @@ namespace Prime.DataLayer.Engine
                 db.Commit();
 
                 db.BeginTransaction();
-                var followFeedsRows = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID >= 5000);
+                var followFeedsRows = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID >= FollowFeedList.SEEDFOLLOWINGFEEDID);
 
                 foreach (var anitem in followFeedsRows)
                 {
@@ -1049,7 +1049,7 @@ namespace Prime.DataLayer.Engine
                     followFeedItemRow.Previewed = true;
                     db.Update(followFeedItemRow);
                 }
-                var followFeedsRows = from followFeedsTab in db.FollowingFeeds where followFeedsTab.FeedID >= 5000 select followFeedsTab;
+                var followFeedsRows = from followFeedsTab in db.FollowingFeeds where followFeedsTab.FeedID >= FollowFeedList.SEEDFOLLOWINGFEEDID select followFeedsTab;
                 foreach (FollowingFeedsRow followFeedsRow in followFeedsRows)
                 {
                     followFeedsRow.NewItemCount = 0;
@@ -1066,7 +1066,7 @@ namespace Prime.DataLayer.Engine
         /// </summary>
         static void InitLastFollowingFeedIDGeneratedSetting(ReaderDataContext FeedDB)
         {
-            var aRow = new ConfigRow { SettingID = "FOLLOWINGFEEDID", Value = 5000.ToString() };
+            var aRow = new ConfigRow { SettingID = FollowFeedList.LASTFOLLOWINGFEEDIDSETTING, Value = FollowFeedList.SEEDFOLLOWINGFEEDID.ToString() };
             FeedDB.Insert(aRow);
         }
 
@@ -1077,9 +1077,9 @@ namespace Prime.DataLayer.Engine
         public static void InitiateFollowFeedTable(ReaderDataContext FeedDB)
         {
             var db = FeedDB;
-            var aRow = new FollowingFeedsRow { FeedID = 4998, FeedName = "<all following>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks , LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
+            var aRow = new FollowingFeedsRow { FeedID = FollowFeedList.ALLFOLLOWINGFEEDID, FeedName = "<all following>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks , LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
             db.Insert(aRow);
-            var bRow = new FollowingFeedsRow { FeedID = 4999, FeedName = "<bookmarked>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks, LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
+            var bRow = new FollowingFeedsRow { FeedID = FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID, FeedName = "<bookmarked>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks, LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
 
             db.Insert(bRow);
         }
@@ -1094,13 +1094,13 @@ namespace Prime.DataLayer.Engine
 
             using (var db = new ReaderDataContext())
             {
-                if (FeedID == -1)
+                if (FeedID == FeedList.ALLNEWSFEEDID)
                 {
 
                     if (SearchTerm == null)
                     {
-                        Total = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.ItemCount).First();
-                        NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == -1 select feedsTab.NewItemCount).First();
+                        Total = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.ItemCount).First();
+                        NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedList.ALLNEWSFEEDID select feedsTab.NewItemCount).First();
 
                         int rowIDCounter = 0;
 
@@ -1146,7 +1146,7 @@ namespace Prime.DataLayer.Engine
                 }
 
 
-                if (FeedID == 0)
+                if (FeedID == FeedList.BOOKMARKEDFEEDID)
                 {
                     Total = 0;
                     NewItemsCount = 0;
@@ -1200,7 +1200,7 @@ namespace Prime.DataLayer.Engine
 
             try
             {
-                aSetting = FeedDB.Config.Where(theConfig => theConfig.SettingID == "FOLLOWINGFEEDID").First();
+                aSetting = FeedDB.Config.Where(theConfig => theConfig.SettingID == FollowFeedList.LASTFOLLOWINGFEEDIDSETTING).First();
                 nextID = int.Parse(aSetting.Value);
             }
             catch
@@ -1210,7 +1210,7 @@ namespace Prime.DataLayer.Engine
             if (nextID == null)
             {
                 InitLastFollowingFeedIDGeneratedSetting(FeedDB);
-                return 5000;
+                return FollowFeedList.SEEDFOLLOWINGFEEDID;
             }
             else
             {
@@ -1231,7 +1231,7 @@ namespace Prime.DataLayer.Engine
         {
             using (var db = new ReaderDataContext())
             {
-                FollowingFeedsRow aRow = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID == 4999).First();
+                FollowingFeedsRow aRow = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).First();
                 aRow.IsSubscribed = true;
                 db.Update(aRow);
             }
@@ -1254,7 +1254,7 @@ namespace Prime.DataLayer.Engine
 
                     // FeedID > 4998 counts the bookmark row 4999 as well, so it takes one place
                     // within AppSettings.MaxFollowings.
-                    var TotalExistingFeeds = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID > 4998).Count();
+                    var TotalExistingFeeds = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID > FollowFeedList.ALLFOLLOWINGFEEDID).Count();
 
                    if (TotalExistingFeeds >= AppSettings.MaxFollowings)
                     {
@@ -1452,7 +1452,7 @@ namespace Prime.DataLayer.Engine
         {
             using (var db = new ReaderDataContext())
             {
-                var groundZeroFeed = db.FollowingFeeds.Where(feedIsTab => feedIsTab.FeedID == 4999).First();
+                var groundZeroFeed = db.FollowingFeeds.Where(feedIsTab => feedIsTab.FeedID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).First();
                 if ((isBookmarked == true) && (groundZeroFeed.ItemCount >= MaxBookmarkedItems)) { return false; }
 
                 db.BeginTransaction();
@@ -1477,11 +1477,11 @@ namespace Prime.DataLayer.Engine
         {
             using (var db = new ReaderDataContext())
             {
-                var total = db.DB.Query<FollowingFeedItemsRow>("select FFIT.Previewed from FollowingFeedItemsRow FFIT inner join FollowingFeedsRow FFT on FFIT.SourceID == FFT.FeedID WHERE FFT.IsSubscribed == 1 AND FFT.FeedID >= ?",5000);
+                var total = db.DB.Query<FollowingFeedItemsRow>("select FFIT.Previewed from FollowingFeedItemsRow FFIT inner join FollowingFeedsRow FFT on FFIT.SourceID == FFT.FeedID WHERE FFT.IsSubscribed == 1 AND FFT.FeedID >= ?",FollowFeedList.SEEDFOLLOWINGFEEDID);
                 short totalFeedItems = (short)total.Count;
                 short totalUnreadFeedItems = (short)total.Where(aMember => aMember.Previewed == false).Count();
 
-                var FeedForUpdate = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID == 4998).Single();
+                var FeedForUpdate = db.FollowingFeeds.Where(followFeedsTab => followFeedsTab.FeedID == FollowFeedList.ALLFOLLOWINGFEEDID).Single();
 
                 FeedForUpdate.LastUpdatedTimeStamp = DateTime.MinValue.Ticks;
                 FeedForUpdate.LatestItemTimeStamp = DateTime.MinValue.Ticks;
@@ -1503,7 +1503,7 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
 
-                if (FeedID == 4998)
+                if (FeedID == FollowFeedList.ALLFOLLOWINGFEEDID)
                 {
                     if (SearchTerm == null)
                     {
@@ -1553,7 +1553,7 @@ namespace Prime.DataLayer.Engine
                 }
 
 
-                if (FeedID == 4999)
+                if (FeedID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID)
                 {
                     Total = 0;
                     NewItemsCount = 0;

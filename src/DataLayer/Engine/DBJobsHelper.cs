@@ -83,12 +83,12 @@ namespace Prime.DataLayer.Engine
                 // to subscribe to.
                 DBAdapter.InitiateFeedTable(_primeFeeds, dc);
                 DBAdapter.InitiateBookmarkMapTable(dc);
-                // Fixed set of feed ids subscribed on every create; -1 and 0 are included as they
-                // stand.
+                // Fixed set of feed ids subscribed on every create, the all-items and bookmark
+                // rows included.
                 DBAdapter.SubscribeFeeds(new int[]
                 { 
-                    -1,
-                    0,
+                    FeedList.ALLNEWSFEEDID,
+                    FeedList.BOOKMARKEDFEEDID,
                     10,
                     14,
                     16,
@@ -114,7 +114,7 @@ namespace Prime.DataLayer.Engine
                 var publisher = (PubInstagram)PublisherFactory.GetPublisher(Prime.ReaderEngine.PublisherTypes.Pub_Instagram);
                 // The id is built from the hashtag and publisher name, e.g. "#cats-" followed by
                 // publisher.Name.
-                var curHashFeed = new Feed("#cats-" + publisher.Name, publisher.GetRSSFeedUri("#cats"), 9999, publisher.GetFeedFormat(), publisher.PublisherType, "#cats", "#cats")
+                var curHashFeed = new Feed("#cats-" + publisher.Name, publisher.GetRSSFeedUri("#cats"), FollowFeedList.TEMPFEEDID, publisher.GetFeedFormat(), publisher.PublisherType, "#cats", "#cats")
                 {
                     FeedType = FeedTypes.FT_Hashtag
                 };
@@ -122,23 +122,23 @@ namespace Prime.DataLayer.Engine
                 // AppSettings instance.
                 DBAdapter.StartFollowing(curHashFeed, RSSSettings.CutOffDate, RSSSettings.MaxItemsPerFeedCount, false);
 
-                var useraccount1 = new Feed("natgeo-" + publisher.Name, publisher.GetRSSFeedUri("natgeo"), 9999, publisher.GetFeedFormat(), publisher.PublisherType, "natgeo", "National Geographics")
+                var useraccount1 = new Feed("natgeo-" + publisher.Name, publisher.GetRSSFeedUri("natgeo"), FollowFeedList.TEMPFEEDID, publisher.GetFeedFormat(), publisher.PublisherType, "natgeo", "National Geographics")
                 {
                     FeedType = FeedTypes.FT_User
                 };
                 DBAdapter.StartFollowing(useraccount1, RSSSettings.CutOffDate, RSSSettings.MaxItemsPerFeedCount, false);
-                var useraccount2 = new Feed("PhotoShelter", publisher.GetRSSFeedUri("PhotoShelter"), 9999, publisher.GetFeedFormat(), publisher.PublisherType, "PhotoShelter", "PhotoShelter")
+                var useraccount2 = new Feed("PhotoShelter", publisher.GetRSSFeedUri("PhotoShelter"), FollowFeedList.TEMPFEEDID, publisher.GetFeedFormat(), publisher.PublisherType, "PhotoShelter", "PhotoShelter")
                 {
                     FeedType = FeedTypes.FT_User
                 };
                 DBAdapter.StartFollowing(useraccount2, RSSSettings.CutOffDate, RSSSettings.MaxItemsPerFeedCount, false);
-                var useraccount3 = new Feed("ShootProof", publisher.GetRSSFeedUri("ShootProof"), 9999, publisher.GetFeedFormat(), publisher.PublisherType, "ShootProof", "ShootProof")
+                var useraccount3 = new Feed("ShootProof", publisher.GetRSSFeedUri("ShootProof"), FollowFeedList.TEMPFEEDID, publisher.GetFeedFormat(), publisher.PublisherType, "ShootProof", "ShootProof")
                 {
                     FeedType = FeedTypes.FT_User
                 };
                 DBAdapter.StartFollowing(useraccount3, RSSSettings.CutOffDate, RSSSettings.MaxItemsPerFeedCount, false);
 
-                var useraccount4 = new Feed("360Cities", publisher.GetRSSFeedUri("360Cities"), 9999, publisher.GetFeedFormat(), publisher.PublisherType, "360Cities", "360Cities")
+                var useraccount4 = new Feed("360Cities", publisher.GetRSSFeedUri("360Cities"), FollowFeedList.TEMPFEEDID, publisher.GetFeedFormat(), publisher.PublisherType, "360Cities", "360Cities")
                 {
                     FeedType = FeedTypes.FT_User
                 };
@@ -147,7 +147,7 @@ namespace Prime.DataLayer.Engine
                 // The last starter account is taken from a second publisher, using the same
                 // settings.
                 var publisher2 = (PubPinterest)PublisherFactory.GetPublisher(Prime.ReaderEngine.PublisherTypes.Pub_Pinterest);
-                var useraccount5 = new Feed("Stuck in customs", publisher2.GetRSSFeedUri("samplephotographer"), 9999, publisher2.GetFeedFormat(), publisher2.PublisherType, "samplephotographer", "Stuck in customs")
+                var useraccount5 = new Feed("Stuck in customs", publisher2.GetRSSFeedUri("samplephotographer"), FollowFeedList.TEMPFEEDID, publisher2.GetFeedFormat(), publisher2.PublisherType, "samplephotographer", "Stuck in customs")
                 {
                     FeedType = FeedTypes.FT_User
                 };

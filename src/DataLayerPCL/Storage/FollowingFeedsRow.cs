@@ -1,4 +1,5 @@
 using SQLite;
+using Prime.ReaderEngine;
 
 namespace Prime.DataLayerPCL.Storage
 {
@@ -67,7 +68,7 @@ namespace Prime.DataLayerPCL.Storage
             get
             {
                 // Below 5000 the feed name is used; from 5000 up, AuthorName is used.
-                if (FeedID < 5000)
+                if (FeedID < FollowFeedList.SEEDFOLLOWINGFEEDID)
                 {
                     //non publisher
                     return FeedNameWithNewCount;
