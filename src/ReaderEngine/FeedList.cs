@@ -43,7 +43,7 @@ namespace Prime.ReaderEngine
 
         private bool _markAllRead;
         private bool _InvokedFromUserAction;
-        private bool _purgeOldAndSubscribed;
+        private bool _purgeOldAndUnsubscribed;
         private bool _isFirstExecution;
 
         private Feed _currentFeedBeingProcessed;
@@ -141,8 +141,8 @@ namespace Prime.ReaderEngine
             //and the negative ones are specify that they dont really exist
             _feedCollection.Add("<most liked>", new Feed("<most liked>:", new Uri("about:"), -10, FeedFormat.RSS,
                                                                 PublisherTypes.Pub_Unknown, null, null));
-            // AllFeed must be assigned before DoWork2 runs, because it is the Feed reported in the
-            // start and offline progress events.
+            // AllFeed must be assigned before _bgWorker_DoWork runs, because it is the Feed reported in
+            // the start and offline progress events.
             this.AllFeed = new Feed("<all items>", new Uri("about:"), ALLNEWSFEEDID, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null);
 
             _feedCollection.Add("<all items>", this.AllFeed);
@@ -200,10 +200,10 @@ namespace Prime.ReaderEngine
             _feedCollection.Add("500px ISO Blog", new Feed("500px ISO Blog", new Uri("https://iso.500px.com/feed/"), 650, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));    // Changed 3.0+
             _feedCollection.Add("Fstoppers", new Feed("Fstoppers", new Uri("https://feeds.feedburner.com/fstoppers/articles"), 660, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
             _feedCollection.Add("Photography Life", new Feed("Photography Life", new Uri("https://photographylife.com/feed"), 670, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));
-            Feed tempUser23 = new Feed("Phoblographer on Instagram", instagram.GetRSSFeedUri("phoblographer"),
+            tempUserFeed = new Feed("Phoblographer on Instagram", instagram.GetRSSFeedUri("phoblographer"),
                                             680, instagram.GetFeedFormat(), instagram.PublisherType, "phoblographer", "Phoblographer on Instagram");
-            tempUser23.FeedType = FeedTypes.FT_User;
-            this._feedCollection.Add("Phoblographer on Instagram", tempUser23);
+            tempUserFeed.FeedType = FeedTypes.FT_User;
+            this._feedCollection.Add("Phoblographer on Instagram", tempUserFeed);
             _feedCollection.Add("1x.com Blog", new Feed("1x.com Blog", new Uri("https://1x.com/rss/blog/"), 690, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));
             _feedCollection.Add("Chase Jarvis Photography", new Feed("Chase Jarvis Photography", new Uri("http://www.chasejarvis.com/feed/"), 700, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
             _feedCollection.Add("Outdoor Photographer", new Feed("Outdoor Photographer", new Uri("https://www.outdoorphotographer.com/feed/"), 710, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
@@ -211,10 +211,10 @@ namespace Prime.ReaderEngine
             _feedCollection.Add("Expert Photogpraphy", new Feed("Expert Photogpraphy", new Uri("http://feeds2.feedburner.com/expertphotography"), 730, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));   // Changed 3.0+
 
             //seed user follow feeds on pinterest
-            Feed tempUser73 = new Feed("Creativelive on Pinterest", pinterest.GetRSSFeedUri("creativelive"),
+            tempUserFeed = new Feed("Creativelive on Pinterest", pinterest.GetRSSFeedUri("creativelive"),
                                             732, pinterest.GetFeedFormat(), pinterest.PublisherType, "creativelive", "Creativelive on Pinterest");
-            tempUser73.FeedType = FeedTypes.FT_User;
-            _feedCollection.Add("Creativelive on Pinterest", tempUser73);
+            tempUserFeed.FeedType = FeedTypes.FT_User;
+            _feedCollection.Add("Creativelive on Pinterest", tempUserFeed);
 
             _feedCollection.Add("1001 Noisy Cameras", new Feed("1001 Noisy Cameras", new Uri("http://feeds.feedburner.com/1001noisycameras?format=xml"), 1010, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));   // Changed 3.0+
             _feedCollection.Add("Imaging Insider", new Feed("Imaging Insider", new Uri("http://feeds.feedburner.com/imaginginsideronline?format=xml"), 1020, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));   // Changed 3.0+
@@ -227,22 +227,22 @@ namespace Prime.ReaderEngine
             _feedCollection.Add("In Focus: The Atlantic", new Feed("In Focus: The Atlantic", new Uri("http://feeds.feedburner.com/theatlantic/infocus?format=xml"), 1540, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));    // Changed 3.0+
             _feedCollection.Add("ePHOTOzine", new Feed("ePHOTOzine", new Uri("http://feeds.feedburner.com/Ephotozine?format=xml"), 1560, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));    // Changed 2.0 to 3.0+
             //seed user follow feeds in instagram
-            Feed tempInsta102 = new Feed("ISO1200 mag on Instagram", instagram.GetRSSFeedUri("iso1200magazine"),
+            tempUserFeed = new Feed("ISO1200 mag on Instagram", instagram.GetRSSFeedUri("iso1200magazine"),
                                             1565, instagram.GetFeedFormat(), instagram.PublisherType, "iso1200magazine", "ISO1200 mag on Instagram");
-            tempInsta102.FeedType = FeedTypes.FT_User;
-            this._feedCollection.Add("ISO1200 mag on Instagram", tempInsta102);
+            tempUserFeed.FeedType = FeedTypes.FT_User;
+            this._feedCollection.Add("ISO1200 mag on Instagram", tempUserFeed);
             _feedCollection.Add("Amateur Photographer News", new Feed("Amateur Photographer News", new Uri("http://www.amateurphotographer.co.uk/feeds/news.rss"), 1750, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
             _feedCollection.Add("Amateur Photographer Equipment Reviews", new Feed("Amateur Photographer Equipment Reviews", new Uri("http://www.amateurphotographer.co.uk/feeds/equipment.rss"), 1760, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));    // Changed 3.0+
             //seed user follow feeds in instagram
-            Feed tempInsta103 = new Feed("fotografia.it on Instagram", instagram.GetRSSFeedUri("fotografia.it"),
+            tempUserFeed = new Feed("fotografia.it on Instagram", instagram.GetRSSFeedUri("fotografia.it"),
                                             1800, instagram.GetFeedFormat(), instagram.PublisherType, "fotografia.it", "fotografia.it on Instagram");
-            tempInsta103.FeedType = FeedTypes.FT_User;
-            this._feedCollection.Add("fotografia.it on Instagram", tempInsta103);
+            tempUserFeed.FeedType = FeedTypes.FT_User;
+            this._feedCollection.Add("fotografia.it on Instagram", tempUserFeed);
             _feedCollection.Add("FotoMagazin, Germany", new Feed("FotoMagazin, Germany", new Uri("http://www.fotomagazin.de/rss/"), 1840, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
-            Feed tempUserIFSA = new Feed("ORMS SA on Pinterest", pinterest.GetRSSFeedUri("ormsdirect"),
+            tempUserFeed = new Feed("ORMS SA on Pinterest", pinterest.GetRSSFeedUri("ormsdirect"),
                                         1882, pinterest.GetFeedFormat(), pinterest.PublisherType, "ormsdirect", "ORMS SA on Pinterest");
-            tempUserIFSA.FeedType = FeedTypes.FT_User;
-            _feedCollection.Add("ORMS SA on Pinterest", tempUserIFSA);
+            tempUserFeed.FeedType = FeedTypes.FT_User;
+            _feedCollection.Add("ORMS SA on Pinterest", tempUserFeed);
             _feedCollection.Add("Adobe Photoshop Lightroom Killer Tips", new Feed("Adobe Photoshop Lightroom Killer Tips", new Uri("http://lightroomkillertips.com/feed/"), 2000, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));
             _feedCollection.Add("Dave Cross - the website", new Feed("Dave Cross - the website", new Uri("http://www.dcross.com/feed/"), 2020, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));    // Changed 3.0+ (not showing)
             _feedCollection.Add("Adobe Photoshop Secrets", new Feed("Adobe Photoshop Secrets", new Uri("http://feeds.feedburner.com/AdobePhotoshopSecrets?format=xml"), 2030, FeedFormat.RSS, PublisherTypes.Pub_Unknown, null, null));  // Changed 3.0+
@@ -311,7 +311,7 @@ namespace Prime.ReaderEngine
         {
 
             _isFirstExecution = IsFirstExecution;
-            _purgeOldAndSubscribed = PurgeOldAndUnsubscribed;
+            _purgeOldAndUnsubscribed = PurgeOldAndUnsubscribed;
             _markAllRead = MarkAllViewed;
             _InvokedFromUserAction = InvokedFromUserAction;
 
@@ -345,9 +345,9 @@ namespace Prime.ReaderEngine
 
             // The token passed to Task.Run only stops the work if it is cancelled before the
             // delegate starts. After that, cancellation depends on the checks inside
-            // _bgWorker_DoWork2, which throw on a cancel, so the task ends Canceled and the
+            // _bgWorker_DoWork, which throw on a cancel, so the task ends Canceled and the
             // completion handler reports failure.
-            this._bgWorker = Task.Run(() => _bgWorker_DoWork2(progFunction, preProgFunction), _cancelToken)
+            this._bgWorker = Task.Run(() => _bgWorker_DoWork(progFunction, preProgFunction), _cancelToken)
                                 .ContinueWith(retVals =>_bgWorker_RunWorkerCompleted(retVals));
 
         }
@@ -431,11 +431,11 @@ namespace Prime.ReaderEngine
         private CancellationToken _cancelToken;
         private Task _bgWorker;
 
-        private void _bgWorker_DoWork2(IProgress<UpdateTaskAsyncExProgress> PostProgressFunction, IProgress<UpdateTaskAsyncExPreProgress> PreProgressFunction)
+        private void _bgWorker_DoWork(IProgress<UpdateTaskAsyncExProgress> PostProgressFunction, IProgress<UpdateTaskAsyncExPreProgress> PreProgressFunction)
         {
 
 
-            if (_purgeOldAndSubscribed)
+            if (_purgeOldAndUnsubscribed)
             {
                 DBAdapter.PurgeUnsubscribedAndOldItems(_theAppSettings.CutOffDate);
                 DBAdapter.PurgeOldFollowItems(_theAppSettings.CutOffDate);

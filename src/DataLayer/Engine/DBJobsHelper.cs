@@ -34,10 +34,10 @@ namespace Prime.DataLayer.Engine
         /// </summary>
         public async void StartDBCreateAsync(string FilePath, bool ForceCreate)
         {
-            await Task.Run(() => CreateDBAsync(FilePath, ForceCreate)).
+            await Task.Run(() => CreateDB(FilePath, ForceCreate)).
                     ContinueWith((antecedents) =>
                     {
-                        // Runs whether CreateDBAsync succeeded or threw, so faults end up in the
+                        // Runs whether CreateDB succeeded or threw, so faults end up in the
                         // event instead of escaping.
                         _bgWorker_RunWorkerCompleted(antecedents);
                     });
@@ -45,18 +45,18 @@ namespace Prime.DataLayer.Engine
 
 
 
-        private void _bgWorker_RunWorkerCompleted(Task<Boolean> EncounteredError)
+        private void _bgWorker_RunWorkerCompleted(Task<Boolean> CompletedWork)
         {
             // With no subscriber the outcome is dropped, including any fault.
             if (BackgroundProcessingComplete != null)
             {
                 // A faulted task must be checked before Result, because reading Result on it would
                 // rethrow inside the continuation.
-                if (EncounteredError.IsFaulted)
+                if (CompletedWork.IsFaulted)
                 {
-                    BackgroundProcessingComplete(this, false, EncounteredError.Exception.InnerException);
+                    BackgroundProcessingComplete(this, false, CompletedWork.Exception.InnerException);
                 }
-                else if (EncounteredError.Result == false)
+                else if (CompletedWork.Result == false)
                 {
                     BackgroundProcessingComplete(this, false, new Exception("Error while creating database"));
                 }
@@ -71,7 +71,7 @@ namespace Prime.DataLayer.Engine
         /// <param name="FilePath">Path to the database file</param>
         /// <param name="ForceCreate">if true, forces db recreation from scratch</param>
         /// <returns>True if db is successfully created, else false.</returns>
-        private Boolean CreateDBAsync(String FilePath, Boolean ForceCreate = false)
+        private Boolean CreateDB(String FilePath, Boolean ForceCreate = false)
         {
             // create a new database file if it does not exist
             ReaderDataContext.CreateVerifyDatabase(FilePath, ForceCreate);
