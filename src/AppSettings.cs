@@ -146,12 +146,10 @@ namespace Prime
 			}
 			set
 			{
-				DateTime dt = value;
 				// ToString uses the current culture, and TryParse on read uses it too. A value
 				// written under one culture may fail to parse under another and then reads as
 				// MinValue.
-				string strValue = dt.ToString();
-				AddOrUpdateValue<string>(LastAgentRunTimeName, strValue);
+				AddOrUpdateValue<string>(LastAgentRunTimeName, value.ToString());
 				Save();
 			}
 		}
@@ -236,9 +234,7 @@ namespace Prime
 			}
 			set
 			{
-				DateTime dt = value;
-				string strValue = dt.ToString();
-				AddOrUpdateValue<string>(LastAppRunTimeName, strValue);
+				AddOrUpdateValue<string>(LastAppRunTimeName, value.ToString());
 				Save();
 			}
 		}
@@ -256,9 +252,7 @@ namespace Prime
 			}
 			set
 			{
-				bool status = value;
-				string strStatus = status.ToString();
-				AddOrUpdateValue(BGStatusKeyName, strStatus);
+				AddOrUpdateValue(BGStatusKeyName, value.ToString());
 				Save();
 			}
 		}
@@ -274,9 +268,7 @@ namespace Prime
 			}
 			set
 			{
-				bool status = value;
-				string strStatus = status.ToString();
-				AddOrUpdateValue(CapableOfBGKeyName, strStatus);
+				AddOrUpdateValue(CapableOfBGKeyName, value.ToString());
 				Save();
 			}
 		}
@@ -292,9 +284,7 @@ namespace Prime
 			}
 			set
 			{
-				bool status = value;
-				string strStatus = status.ToString();
-				AddOrUpdateValue(AlertsKeyName, strStatus);
+				AddOrUpdateValue(AlertsKeyName, value.ToString());
 				Save();
 			}
 		}
@@ -303,8 +293,7 @@ namespace Prime
 		{
 			get
 			{
-				int alertTypeIndex = GetValueOrDefault(AlertTypeKeyName, AlertTypeDefault);
-				return alertTypeIndex;
+				return GetValueOrDefault(AlertTypeKeyName, AlertTypeDefault);
 			}
 			set
 			{
@@ -420,8 +409,7 @@ namespace Prime
 		{
 			get
 			{
-				short pg = GetValueOrDefault(CurrentPageKeyName, CurrentPageKeyNameDefault);
-				return pg;
+				return GetValueOrDefault(CurrentPageKeyName, CurrentPageKeyNameDefault);
 			}
 			set
 			{

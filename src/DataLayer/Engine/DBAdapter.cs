@@ -43,11 +43,10 @@ namespace Prime.DataLayer.Engine
         /// </summary>
         public static void InitiateBookmarkMapTable(ReaderDataContext FeedDB)
         {
-            var db = FeedDB;
             for (var index = 0; index < 9; index++)
             { 
                 var aRow = new BookmarkMapRow { BookmarkIndex = index, SourceTable = 0, FeedItemID = -1 };
-                db.Insert(aRow);
+                FeedDB.Insert(aRow);
             }
         }
         
@@ -565,7 +564,7 @@ namespace Prime.DataLayer.Engine
                 db.BeginTransaction();
                 //feed cleanup
                 var oldFeedsItemTab = db.FeedItems.Where(feedsItemTab =>feedsItemTab.SourceID == FeedToUpdate.ID && feedsItemTab.IsBookmarked == false).OrderByDescending(feedsItemTab => feedsItemTab.Published).Skip(MaxItemsPerFeed);
-                if ((short)(oldFeedsItemTab.AsEnumerable().Count()) > 0)
+                if (oldFeedsItemTab.AsEnumerable().Count() > 0)
                 {
                     db.DeleteItems(oldFeedsItemTab);
                 }
@@ -1076,12 +1075,11 @@ namespace Prime.DataLayer.Engine
         /// </summary>
         public static void InitiateFollowFeedTable(ReaderDataContext FeedDB)
         {
-            var db = FeedDB;
             var aRow = new FollowingFeedsRow { FeedID = FollowFeedList.ALLFOLLOWINGFEEDID, FeedName = "<all following>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks , LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
-            db.Insert(aRow);
+            FeedDB.Insert(aRow);
             var bRow = new FollowingFeedsRow { FeedID = FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID, FeedName = "<bookmarked>", IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks, LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
 
-            db.Insert(bRow);
+            FeedDB.Insert(bRow);
         }
 
         /// <summary>
@@ -1175,8 +1173,7 @@ namespace Prime.DataLayer.Engine
                 {
                      // First throws if FeedID has no row. Total is the stored count, while the
                      // list is cut at CutOffDate.
-                     var itemCount = db.Feeds.Where(feedsTab => feedsTab.FeedID == FeedID).Select(feedsTab => feedsTab.ItemCount).First();
-                    Total = itemCount;
+                    Total = db.Feeds.Where(feedsTab => feedsTab.FeedID == FeedID).Select(feedsTab => feedsTab.ItemCount).First();
                     NewItemsCount = (from feedsTab in db.Feeds where feedsTab.FeedID == FeedID select feedsTab.NewItemCount).Sum();
                     int rowIDCounter = 0;
                     var returnedFeedsItems = (from feedsItemTab in db.FeedItems where feedsItemTab.SourceID == FeedID && feedsItemTab.Published >= CutOffDate orderby feedsItemTab.Published descending select new FeedItemsRowModel(feedsItemTab)).ToList();
@@ -1266,8 +1263,7 @@ namespace Prime.DataLayer.Engine
                     CurrentFeedID = GetNextFollowingFeedID(db);
                     FeedToFollow.ID = CurrentFeedID;
 
-                    FollowingFeedsRow NewFeed;
-                    NewFeed = new FollowingFeedsRow { FeedID = CurrentFeedID, FeedName = FeedToFollow.FeedName, AuthorID = FeedToFollow.AuthorID, AuthorName = FeedToFollow.AuthorName, PublisherType = (int)FeedToFollow.FeedPublisherType, FeedType = (Int16)FeedToFollow.FeedType, IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks, LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
+                    FollowingFeedsRow NewFeed = new FollowingFeedsRow { FeedID = CurrentFeedID, FeedName = FeedToFollow.FeedName, AuthorID = FeedToFollow.AuthorID, AuthorName = FeedToFollow.AuthorName, PublisherType = (int)FeedToFollow.FeedPublisherType, FeedType = (Int16)FeedToFollow.FeedType, IsSubscribed = true, ItemCount = 0, LastUpdatedTimeStamp = DateTime.MinValue.Ticks, LatestItemTimeStamp = DateTime.MinValue.Ticks, NewItemCount = 0 };
                     db.Insert(NewFeed);
 
                     // This opens a second context while this one is still open, and it needs the
@@ -1400,7 +1396,7 @@ namespace Prime.DataLayer.Engine
                     //feed cleanup
 
                 var followFeedItemsTab = db.FollowingFeedItems.Where(feedsItemTab => feedsItemTab.SourceID == FeedToUpdate.ID && feedsItemTab.IsBookmarked == false).OrderByDescending(feedsItemTab => feedsItemTab.Published).Skip(MaxItemsPerFeed);
-                if ((short)(followFeedItemsTab.AsEnumerable().Count()) > 0)
+                if (followFeedItemsTab.AsEnumerable().Count() > 0)
                 {
                     db.DeleteItems(followFeedItemsTab);
                 }

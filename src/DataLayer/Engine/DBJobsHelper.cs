@@ -107,8 +107,7 @@ namespace Prime.DataLayer.Engine
                 DBAdapter.InitiateFollowFeedTable(dc);
 
                 // feed with predefined topics
-                AppSettings RSSSettings = null;
-                RSSSettings = new AppSettings();
+                AppSettings RSSSettings = new AppSettings();
                 // The cast throws if the factory returns a different publisher type, which faults
                 // the task and reports failure.
                 var publisher = (PubInstagram)PublisherFactory.GetPublisher(Prime.ReaderEngine.PublisherTypes.Pub_Instagram);
