@@ -85,7 +85,7 @@ namespace Prime.DataLayer.Engine
                 {
                     // Kept as a query, so each lookup in the loop below runs against the table as
                     // it stands inside the open transaction.
-                    IEnumerable<FeedsRow> userFeed = db.Feeds.Select(theFeeds => theFeeds);
+                    IEnumerable<FeedsRow> userFeeds = db.Feeds.Select(theFeeds => theFeeds);
 
                     // Existing feeds keep their subscription state, counts and cached items and
                     // only take the new name. Feeds new to the list are inserted unsubscribed.
@@ -95,7 +95,7 @@ namespace Prime.DataLayer.Engine
 
                         try
                         {
-                            UserFeed = userFeed.Where(theFeeds => theFeeds.FeedID == aFeed.ID).First();
+                            UserFeed = userFeeds.Where(theFeeds => theFeeds.FeedID == aFeed.ID).First();
                         }
                         catch (InvalidOperationException)
                         {
@@ -171,11 +171,11 @@ namespace Prime.DataLayer.Engine
                 var total = db.DB.Query<FeedItemsRow>("select FI.Previewed from FeedItemsRow FI inner join FeedsRow F on FI.SourceID == F.FeedID WHERE F.IsSubscribed == 1 AND F.FeedID > ?",0);
                 short totalFeedItems = (short)total.Count;
                 short totalUnreadFeedItems = (short)total.Where(aMember => aMember.Previewed == false).Count();
-                var userFeed = db.Feeds.Where(feedTab => feedTab.FeedID == FeedList.ALLNEWSFEEDID).Single();
-                userFeed.LastUpdatedTimeStamp = null;
-                userFeed.ItemCount = totalFeedItems;
-                userFeed.NewItemCount = totalUnreadFeedItems;
-                db.Update(userFeed);
+                var allItemsRow = db.Feeds.Where(feedTab => feedTab.FeedID == FeedList.ALLNEWSFEEDID).Single();
+                allItemsRow.LastUpdatedTimeStamp = null;
+                allItemsRow.ItemCount = totalFeedItems;
+                allItemsRow.NewItemCount = totalUnreadFeedItems;
+                db.Update(allItemsRow);
             }
 
         }
@@ -887,8 +887,8 @@ namespace Prime.DataLayer.Engine
             using (var db = new ReaderDataContext())
             {
 
-                var groundZeroFeed = db.Feeds.Where(feedIsTab => feedIsTab.FeedID == FeedList.BOOKMARKEDFEEDID).First();
-                if ((isBookmarked == true) && (groundZeroFeed.ItemCount >= MaxBookmarkedItems)) { return false;  }
+                var bookmarkFeedRow = db.Feeds.Where(feedIsTab => feedIsTab.FeedID == FeedList.BOOKMARKEDFEEDID).First();
+                if ((isBookmarked == true) && (bookmarkFeedRow.ItemCount >= MaxBookmarkedItems)) { return false;  }
 
                 db.BeginTransaction();
                 var feedItemToChange = db.FeedItems.Where(feedItemsTab => feedItemsTab.FeedItemID == FeedItemID).First();
@@ -898,11 +898,11 @@ namespace Prime.DataLayer.Engine
                 // Row 0, the item and the source feed are updated together in one transaction, so
                 // the three counts move in lockstep. Calling this twice with the same flag counts
                 // the item twice.
-                groundZeroFeed.ItemCount = isBookmarked == true ? groundZeroFeed.ItemCount + 1 : groundZeroFeed.ItemCount - 1;
+                bookmarkFeedRow.ItemCount = isBookmarked == true ? bookmarkFeedRow.ItemCount + 1 : bookmarkFeedRow.ItemCount - 1;
                 var thisFeed = db.Feeds.Where(feedIsTab => feedIsTab.FeedID == FeedID).First();
                 if (isBookmarked == true) { thisFeed.BookmarkCount++; } else { thisFeed.BookmarkCount--;  }
 
-                db.Update(groundZeroFeed);
+                db.Update(bookmarkFeedRow);
                 db.Update(feedItemToChange);
                 db.Update(thisFeed);
                 db.Commit();
@@ -1448,16 +1448,16 @@ namespace Prime.DataLayer.Engine
         {
             using (var db = new ReaderDataContext())
             {
-                var groundZeroFeed = db.FollowingFeeds.Where(feedIsTab => feedIsTab.FeedID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).First();
-                if ((isBookmarked == true) && (groundZeroFeed.ItemCount >= MaxBookmarkedItems)) { return false; }
+                var bookmarkFeedRow = db.FollowingFeeds.Where(feedIsTab => feedIsTab.FeedID == FollowFeedList.BOOKMARKEDFOLLOWINGFEEDID).First();
+                if ((isBookmarked == true) && (bookmarkFeedRow.ItemCount >= MaxBookmarkedItems)) { return false; }
 
                 db.BeginTransaction();
                 FeedItemsRow feedItemToChange = db.FollowingFeedItems.Where(feedItemsTab => feedItemsTab.FeedItemID == FeedItemID).First();
                 feedItemToChange.IsBookmarked = isBookmarked;
-                groundZeroFeed.ItemCount = isBookmarked == true ? groundZeroFeed.ItemCount + 1 : groundZeroFeed.ItemCount - 1;
+                bookmarkFeedRow.ItemCount = isBookmarked == true ? bookmarkFeedRow.ItemCount + 1 : bookmarkFeedRow.ItemCount - 1;
                 var thisFeed = db.FollowingFeeds.Where(feedIsTab => feedIsTab.FeedID == FeedID).First();
                 if (isBookmarked == true) { thisFeed.BookmarkCount++; } else { thisFeed.BookmarkCount--; }
-                db.Update(groundZeroFeed);
+                db.Update(bookmarkFeedRow);
                 db.Update(thisFeed);
                 db.Update(feedItemToChange);
                 db.Commit();

@@ -35,11 +35,11 @@ namespace Prime.DataLayer.Engine
         public async void StartDBCreateAsync(string FilePath, bool ForceCreate)
         {
             await Task.Run(() => CreateDB(FilePath, ForceCreate)).
-                    ContinueWith((antecedents) =>
+                    ContinueWith((antecedent) =>
                     {
                         // Runs whether CreateDB succeeded or threw, so faults end up in the
                         // event instead of escaping.
-                        _bgWorker_RunWorkerCompleted(antecedents);
+                        _bgWorker_RunWorkerCompleted(antecedent);
                     });
         }
 
